@@ -1,0 +1,3 @@
+namespace AiVideoCutty.Models;
+
+public sealed record ProgressUpdate(double Fraction, string Label);

@@ -1,0 +1,8 @@
+namespace AiVideoCutty.Services.Ollama;
+
+public interface IOllamaInstallService
+{
+    bool IsInstalled();
+    string DownloadUrl { get; }
+    void OpenDownloadPage();
+}

@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace AiVideoCutty.ViewModels;
+
+public abstract partial class ViewModelBase : ObservableObject
+{
+}

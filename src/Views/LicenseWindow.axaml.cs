@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace AiVideoCutty.Views;
+
+public partial class LicenseWindow : Window
+{
+    public LicenseWindow()
+    {
+        InitializeComponent();
+    }
+}
