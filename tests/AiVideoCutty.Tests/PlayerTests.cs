@@ -1,0 +1,46 @@
+using AiVideoCutty.Models;
+using AiVideoCutty.Services.Interfaces;
+using AiVideoCutty.ViewModels;
+using Avalonia.Headless.XUnit;
+using Microsoft.Extensions.DependencyInjection;
+using static AiVideoCutty.Tests.TestSupport;
+
+namespace AiVideoCutty.Tests;
+
+public class PlayerTests
+{
+    [AvaloniaFact]
+    public async Task Plays_a_clip_moves_through_it_and_lists_its_tracks()
+    {
+        await using var sp = await ContainerAsync();
+        var player = sp.GetRequiredService<PlayerViewModel>();
+        var vlc = sp.GetRequiredService<IVlcService>();
+        var clip = MakeClip(NewFolder(), seconds: 30);
+
+        player.OpenFile(clip);
+        Assert.True(await WaitForAsync(() => player.CurrentPosition > TimeSpan.FromMilliseconds(300)), "position did not advance");
+        Assert.True(player.IsPlaying);
+        Assert.True(await WaitForAsync(() => player.AudioTracks.Count > 0));
+        Assert.Contains(player.AudioTracks, t => t.Id >= 0);
+        Assert.True(player.HasTracks);
+
+        player.SeekPosition = 0.5;
+        Assert.InRange(vlc.CurrentPosition.TotalSeconds, 14, 16.5);
+
+        var before = vlc.CurrentPosition;
+        player.ForwardCommand.Execute(null);
+        Assert.InRange((vlc.CurrentPosition - before).TotalSeconds, 9, 11);
+        player.RewindCommand.Execute(null);
+        player.RewindCommand.Execute(null);
+        Assert.InRange((before - vlc.CurrentPosition).TotalSeconds, 9, 11);
+
+        vlc.ExecuteNavCommand(new VlcNavCommand { Action = VlcAction.Seek, SeekPosition = TimeSpan.FromSeconds(5) });
+        vlc.ExecuteNavCommand(new VlcNavCommand { Action = VlcAction.SetVolume, VolumePercent = 30 });
+        Assert.InRange(vlc.CurrentPosition.TotalSeconds, 4.5, 6);
+        player.SyncStateFromVlc();
+        Assert.Equal(30, player.Volume);
+
+        player.StopCommand.Execute(null);
+        Assert.False(player.IsPlaying);
+    }
+}
