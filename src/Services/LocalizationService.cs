@@ -86,9 +86,9 @@ public sealed class LocalizationService : ILocalizationService, INotifyPropertyC
         // but keeps one result.
         _strings = _cache.GetOrAdd(languageCode, LoadFromResource);
         CurrentLanguage = languageCode;
-        // Fire the indexer's PropertyChanged — treats it as a blanket "any key changed"
-        // signal, which is what Avalonia's binding engine does for indexer bindings.
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
+        // Fire the indexer's PropertyChanged as a blanket "any key changed" signal. Avalonia's
+        // binding engine listens for the indexer under the name "Item", not WPF's "Item[]".
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item"));
         // Also fire for CurrentLanguage so UIs that track the selected code change refresh.
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CurrentLanguage)));
     }
