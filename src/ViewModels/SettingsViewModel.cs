@@ -79,7 +79,10 @@ public sealed partial class SettingsViewModel : ViewModelBase
 
     partial void OnLanguageChanged(string value)
     {
-        if (!string.IsNullOrEmpty(value)) _loc.SetLanguage(value);
+        if (string.IsNullOrEmpty(value) || value == _loc.CurrentLanguage) return;
+        _loc.SetLanguage(value);
+        _config.Current.Language = value;
+        _ = _config.SaveAsync();
     }
 
     private void LoadProviderFields()

@@ -15,9 +15,7 @@ public class ActionTests
     {
         var reply = """
             I will cut it.
-            ```action
-            {"type":"ffmpeg","args":"-ss 00:00:10 -to 00:00:20 -c copy","output":"clip.mp4","description":"Cut 10-20 s"}
-            ```
+            ```action {"type":"ffmpeg","args":"-ss 00:00:10 -to 00:00:20 -c copy","output":"clip.mp4","description":"Cut 10-20 s"} ```
             ```action
             {"type":"vlc","action":"seek", "position": 
             ```

@@ -15,7 +15,7 @@ public sealed partial class CommandParser : ICommandParser
 {
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
-    [GeneratedRegex(@"```action[ \t]*\r?\n(.*?)```", RegexOptions.Singleline)]
+    [GeneratedRegex(@"```action(?:[ \t]*\r?\n|[ \t]+)(.*?)```", RegexOptions.Singleline)]
     private static partial Regex ActionBlock();
 
     public IReadOnlyList<ExecutableAction> Parse(string text, string? currentFilePath)
