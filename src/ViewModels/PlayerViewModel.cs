@@ -133,6 +133,7 @@ public sealed partial class PlayerViewModel : ViewModelBase
             EnsureVlcEvents();
             CurrentFilePath = filePath;
             _vlcService.OpenFile(filePath);
+            _vlcService.SetVolume(Volume);
             IsPlaying = true;
         }
         catch (Exception ex)
@@ -178,13 +179,13 @@ public sealed partial class PlayerViewModel : ViewModelBase
 
         HasTracks = AudioTracks.Count > 0 || SubtitleTracks.Count > 0;
 
-        // This runs without _isSyncing, so selecting the first track also sets that track on the
-        // engine.
+        // This runs without _isSyncing, so the selection is also set on the engine. The engine's
+        // current track is kept: VLC lists "Disable" first, and selecting it would mute the file.
         if (AudioTracks.Count > 0)
-            SelectedAudioTrack = AudioTracks[0];
+            SelectedAudioTrack = AudioTracks.FirstOrDefault(t => t.Id == _vlcService.CurrentAudioTrackId) ?? AudioTracks[0];
 
         if (SubtitleTracks.Count > 0)
-            SelectedSubtitleTrack = SubtitleTracks[0];
+            SelectedSubtitleTrack = SubtitleTracks.FirstOrDefault(t => t.Id == _vlcService.CurrentSubtitleTrackId) ?? SubtitleTracks[0];
     }
 
     private void OnPositionChanged(object sender, TimeSpan position)

@@ -23,6 +23,9 @@ public class PlayerTests
         Assert.True(await WaitForAsync(() => player.AudioTracks.Count > 0));
         Assert.Contains(player.AudioTracks, t => t.Id >= 0);
         Assert.True(player.HasTracks);
+        Assert.True(vlc.CurrentAudioTrackId >= 0, "the sound was switched off");
+        Assert.Equal(vlc.CurrentAudioTrackId, player.SelectedAudioTrack.Id);
+        Assert.Equal(80, vlc.MediaPlayer.Volume);
 
         player.SeekPosition = 0.5;
         Assert.InRange(vlc.CurrentPosition.TotalSeconds, 14, 16.5);
