@@ -25,7 +25,7 @@ public class PlayerTests
         Assert.True(player.HasTracks);
         Assert.True(vlc.CurrentAudioTrackId >= 0, "the sound was switched off");
         Assert.Equal(vlc.CurrentAudioTrackId, player.SelectedAudioTrack.Id);
-        Assert.Equal(80, vlc.MediaPlayer.Volume);
+        Assert.True(await WaitForAsync(() => vlc.MediaPlayer.Volume == 80), $"volume is {vlc.MediaPlayer.Volume}");
 
         player.SeekPosition = 0.5;
         Assert.InRange(vlc.CurrentPosition.TotalSeconds, 14, 16.5);
@@ -40,6 +40,7 @@ public class PlayerTests
         vlc.ExecuteNavCommand(new VlcNavCommand { Action = VlcAction.Seek, SeekPosition = TimeSpan.FromSeconds(5) });
         vlc.ExecuteNavCommand(new VlcNavCommand { Action = VlcAction.SetVolume, VolumePercent = 30 });
         Assert.InRange(vlc.CurrentPosition.TotalSeconds, 4.5, 6);
+        Assert.True(await WaitForAsync(() => vlc.MediaPlayer.Volume == 30), $"volume is {vlc.MediaPlayer.Volume}");
         player.SyncStateFromVlc();
         Assert.Equal(30, player.Volume);
 
