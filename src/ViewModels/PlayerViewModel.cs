@@ -98,7 +98,11 @@ public sealed partial class PlayerViewModel : ViewModelBase
             // LibVLC raises Playing on its own thread, so the refresh is posted to the UI thread,
             // where the bound collections are changed.
             Dispatcher.UIThread.Post(RefreshTracks, DispatcherPriority.Background);
+            // Play and Pause take effect after they return, so the engine's events keep IsPlaying
+            // true to what it does.
+            Dispatcher.UIThread.Post(() => IsPlaying = true);
         };
+        _vlcService.MediaPlayer.Paused += (_, __) => Dispatcher.UIThread.Post(() => IsPlaying = false);
     }
 
     [RelayCommand]

@@ -35,6 +35,16 @@ public partial class MainWindow : Window
             await updates.CheckAndPromptAsync(this);
     }
 
+    /// <summary>
+    /// VideoView hands its window to the player only when the player is set after the native
+    /// window exists, so the player is set once the view is loaded rather than by a binding.
+    /// </summary>
+    private void OnVideoViewLoaded(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainWindowViewModel vm)
+            VideoView.MediaPlayer = vm.Player.MediaPlayer;
+    }
+
     private async void OnSettingsClick(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not MainWindowViewModel vm) return;
