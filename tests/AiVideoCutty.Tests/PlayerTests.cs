@@ -27,6 +27,11 @@ public class PlayerTests
         Assert.Equal(vlc.CurrentAudioTrackId, player.SelectedAudioTrack.Id);
         Assert.True(await WaitForAsync(() => vlc.MediaPlayer.Volume == 80), $"volume is {vlc.MediaPlayer.Volume}");
 
+        player.PlayPauseCommand.Execute(null);
+        Assert.True(await WaitForAsync(() => !player.IsPlaying && !vlc.IsPlaying));
+        player.PlayPauseCommand.Execute(null);
+        Assert.True(await WaitForAsync(() => player.IsPlaying && vlc.IsPlaying), "the play button stayed on play");
+
         player.SeekPosition = 0.5;
         Assert.InRange(vlc.CurrentPosition.TotalSeconds, 14, 16.5);
 
