@@ -226,7 +226,8 @@ public sealed partial class ChatViewModel : ViewModelBase
                 FfmpegProgress = u.Fraction;
                 ProgressLabel = u.Label;
             });
-            var srt = await _whisper.TranscribeAsync(path, language, null, progress, ct);
+            // Whisper decodes on the calling thread, so it runs off the UI thread.
+            var srt = await Task.Run(() => _whisper.TranscribeAsync(path, language, null, progress, ct), ct);
             return _loc.Get("Chat.TranscriptionDone", srt);
         });
     }

@@ -70,7 +70,6 @@ public sealed class FfmpegService : IFfmpegService
 
         if (exitCode != 0)
             throw new InvalidOperationException($"ffmpeg failed ({exitCode}): {LastLines(stderr, 5)}");
-        progress?.Report(1.0);
     }
 
     public async Task<VideoMetadata> ProbeMetadataAsync(string path, CancellationToken ct = default)
