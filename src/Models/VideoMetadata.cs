@@ -14,5 +14,4 @@ public sealed class VideoMetadata
     public int VideoStreams { get; init; }
     public int AudioStreams { get; init; }
     public int SubtitleStreams { get; init; }
-    public long? BitRate { get; init; }
 }

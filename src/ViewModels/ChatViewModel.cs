@@ -161,9 +161,7 @@ public sealed partial class ChatViewModel : ViewModelBase
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             Logger.Error(ex, "AI request failed");
-            var message = _loc.Get("Chat.RequestFailed", ex.Message);
-            _log.Error(message);
-            _notifications.ShowError(message);
+            Fail(_loc.Get("Chat.RequestFailed", ex.Message));
             return false;
         }
     }

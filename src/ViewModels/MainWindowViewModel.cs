@@ -48,7 +48,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public SettingsViewModel Settings { get; }
     public LicenseViewModel License { get; }
     public ObservableCollection<Notification> Notifications { get; }
-    public ILocalizationService Localization => _loc;
 
     /// <summary>
     /// Loads the licence and restores the trial state.

@@ -20,7 +20,6 @@ public sealed partial class SettingsViewModel : ViewModelBase
     private readonly IOllamaManagementService _ollama;
     private readonly IOllamaInstallService _ollamaInstall;
     private readonly IWhisperDownloadService _whisperDownload;
-    private readonly IFfmpegService _ffmpeg;
     private readonly IFfmpegDownloadService _ffmpegDownload;
     private readonly INotificationService _notifications;
 
@@ -42,7 +41,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
 
     public SettingsViewModel(IConfigService config, ILocalizationService loc,
         IOllamaManagementService ollama, IOllamaInstallService ollamaInstall,
-        IWhisperDownloadService whisperDownload, IFfmpegService ffmpeg,
+        IWhisperDownloadService whisperDownload,
         IFfmpegDownloadService ffmpegDownload, INotificationService notifications)
     {
         _config = config;
@@ -50,12 +49,10 @@ public sealed partial class SettingsViewModel : ViewModelBase
         _ollama = ollama;
         _ollamaInstall = ollamaInstall;
         _whisperDownload = whisperDownload;
-        _ffmpeg = ffmpeg;
         _ffmpegDownload = ffmpegDownload;
         _notifications = notifications;
     }
 
-    public ILocalizationService Localization => _loc;
     public IReadOnlyList<string> Languages => _loc.AvailableLanguages;
     public ObservableCollection<string> OllamaModels { get; } = new();
     public string OllamaDownloadUrl => _ollamaInstall.DownloadUrl;
@@ -100,16 +97,33 @@ public sealed partial class SettingsViewModel : ViewModelBase
         WhisperStatus = _whisperDownload.IsModelPresent()
             ? _loc.Get("Settings.WhisperPresent", model)
             : _loc.Get("Settings.WhisperMissing", model);
+        // The same lookup FfmpegService.IsAvailable makes, read once for the path as well.
         var ffmpegPath = _ffmpegDownload.FindExecutable("ffmpeg");
-        FfmpegMissing = !_ffmpeg.IsAvailable;
+        FfmpegMissing = ffmpegPath is null;
         FfmpegStatus = ffmpegPath is null ? _loc["Settings.FfmpegMissing"] : _loc.Get("Settings.FfmpegFound", ffmpegPath);
     }
 
-    [RelayCommand]
-    private async Task CheckOllamaAsync()
+    /// <summary>
+    /// OllamaManagementService reads its address from the config, so the edited address is lent
+    /// to the config for the call and the saved one put back after it.
+    /// </summary>
+    private async Task WithEditedOllamaUrlAsync(Func<Task> call)
     {
-        var previous = _config.Current.OllamaBaseUrl;
+        var saved = _config.Current.OllamaBaseUrl;
         _config.Current.OllamaBaseUrl = OllamaBaseUrl;
+        try
+        {
+            await call();
+        }
+        finally
+        {
+            _config.Current.OllamaBaseUrl = saved;
+        }
+    }
+
+    [RelayCommand]
+    private Task CheckOllamaAsync() => WithEditedOllamaUrlAsync(async () =>
+    {
         try
         {
             OllamaModels.Clear();
@@ -129,33 +143,26 @@ public sealed partial class SettingsViewModel : ViewModelBase
         {
             OllamaStatus = _loc.Get("Settings.OllamaError", ex.Message);
         }
-        finally
-        {
-            _config.Current.OllamaBaseUrl = previous;
-        }
-    }
+    });
 
     [RelayCommand]
     private async Task PullModelAsync(CancellationToken ct)
     {
         var name = PullModelName.Trim();
         if (name.Length == 0) return;
-        var previous = _config.Current.OllamaBaseUrl;
-        _config.Current.OllamaBaseUrl = OllamaBaseUrl;
-        try
+        await WithEditedOllamaUrlAsync(async () =>
         {
-            await foreach (var line in _ollama.PullModelAsync(name, ct))
-                PullStatus = line;
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            PullStatus = _loc.Get("Settings.OllamaError", ex.Message);
-            _notifications.ShowError(PullStatus);
-        }
-        finally
-        {
-            _config.Current.OllamaBaseUrl = previous;
-        }
+            try
+            {
+                await foreach (var line in _ollama.PullModelAsync(name, ct))
+                    PullStatus = line;
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                PullStatus = _loc.Get("Settings.OllamaError", ex.Message);
+                _notifications.ShowError(PullStatus);
+            }
+        });
         await CheckOllamaAsync();
     }
 

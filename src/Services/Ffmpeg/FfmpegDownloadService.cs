@@ -21,7 +21,10 @@ public sealed class FfmpegDownloadService : IFfmpegDownloadService
         _httpClientFactory = httpClientFactory;
     }
 
-    public string InstallFolder => Path.Combine(AppContext.BaseDirectory, "ffmpeg");
+    /// <summary>
+    /// The folder a downloaded copy lives in.
+    /// </summary>
+    private static string InstallFolder => Path.Combine(AppContext.BaseDirectory, "ffmpeg");
 
     public string? FindExecutable(string name)
     {

@@ -97,7 +97,6 @@ public sealed class FfmpegService : IFfmpegService
             VideoStreams = streams.Count(x => Str(x, "codec_type") == "video"),
             AudioStreams = streams.Count(x => Str(x, "codec_type") == "audio"),
             SubtitleStreams = streams.Count(x => Str(x, "codec_type") == "subtitle"),
-            BitRate = format.ValueKind == JsonValueKind.Object && long.TryParse(Str(format, "bit_rate"), out var br) ? br : null,
         };
     }
 

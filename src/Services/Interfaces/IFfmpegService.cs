@@ -18,10 +18,6 @@ public interface IFfmpegService
 public interface IFfmpegDownloadService
 {
     /// <summary>
-    /// The folder a downloaded copy lives in.
-    /// </summary>
-    string InstallFolder { get; }
-    /// <summary>
     /// ffmpeg or ffprobe: the downloaded copy if there is one, else the one on PATH, else null.
     /// </summary>
     string? FindExecutable(string name);

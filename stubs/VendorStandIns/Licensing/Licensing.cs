@@ -53,7 +53,6 @@ namespace Licensing.Services
         public bool IsLoggedIn { get; private set; }
         public string? CurrentJwt { get; private set; }
         public LicenseStatus Status { get; private set; } = LicenseStatus.Unknown;
-        public DateTime? TrialStartedUtc { get; private set; }
         public int TrialDaysRemaining { get; private set; }
 
         private string LicensePath => Path.Combine(_storeFolder, _config.LicenseFileName);
@@ -78,7 +77,6 @@ namespace Licensing.Services
                     JsonSerializer.Serialize(new LicenseFile { TrialStartedUtc = anchor }), ct);
             }
 
-            TrialStartedUtc = anchor;
             var used = (DateTime.UtcNow - anchor).TotalDays;
             TrialDaysRemaining = _config.AllowTrial
                 ? Math.Max(0, (int)Math.Ceiling(_config.TrialDays - used))
