@@ -173,6 +173,9 @@ public sealed partial class ChatViewModel : ViewModelBase
             ct.ThrowIfCancellationRequested();
             switch (action.Kind)
             {
+                case ActionKind.Vlc when string.IsNullOrEmpty(Player.CurrentFilePath):
+                    Fail(_loc["Chat.NoFile"]);
+                    break;
                 case ActionKind.Vlc when action.Vlc is { } nav:
                     _vlc.ExecuteNavCommand(nav);
                     Player.SyncStateFromVlc();
@@ -190,6 +193,11 @@ public sealed partial class ChatViewModel : ViewModelBase
 
     private async Task RunFfmpegAsync(FfmpegCommand command, CancellationToken ct)
     {
+        if (string.IsNullOrEmpty(command.InputPath))
+        {
+            Fail(_loc["Chat.NoFile"]);
+            return;
+        }
         if (!_ffmpeg.IsAvailable)
         {
             Fail(_loc["Chat.FfmpegMissing"]);

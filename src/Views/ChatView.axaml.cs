@@ -85,8 +85,12 @@ public partial class ChatView : UserControl
     {
       if (DataContext is ChatViewModel vm)
       {
-        vm.SendCommand.Execute(null);
-        
+        // While a reply runs the command cannot execute; executing it anyway would cancel the reply.
+        if (vm.SendCommand.CanExecute(null))
+        {
+          vm.SendCommand.Execute(null);
+        }
+
         e.Handled = true;
       }
     }

@@ -63,6 +63,9 @@ public class ActionTests
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => ffmpeg.ExecuteAsync(
             new FfmpegCommand { InputPath = clip, Arguments = "-c:v no_such_codec", OutputPath = Path.Combine(dir, "x.mp4") }));
         Assert.Contains("no_such_codec", error.Message);
+
+        foreach (var encoder in await ffmpeg.ListAvailableEncodersAsync())
+            Run("ffmpeg", "-f", "lavfi", "-i", "color=s=256x256", "-frames:v", "1", "-c:v", encoder, "-f", "null", "-");
     }
 
     [AvaloniaFact]
@@ -72,18 +75,22 @@ public class ActionTests
         var chat = sp.GetRequiredService<ChatViewModel>();
         var player = sp.GetRequiredService<PlayerViewModel>();
         var dir = NewFolder();
+        var block = """
+            ```action
+            [{"type":"ffmpeg","args":"-ss 2 -t 3 -c copy","output":"part.mp4","description":"Cut 2-5 s"},
+             {"type":"vlc","action":"seek","position":"00:00:20"}]
+            ```
+            """;
+        await ChatTests.SendAsync(chat, block);
+        Assert.Equal(2, chat.Messages.Count(m => m.Role == "error" && m.Content == "No video is open in the player."));
+
         var clip = MakeClip(dir, seconds: 30);
         player.OpenFile(clip);
         Assert.True(await WaitForAsync(() => player.CurrentPosition > TimeSpan.Zero));
         var progress = new List<double>();
         chat.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(chat.FfmpegProgress)) progress.Add(chat.FfmpegProgress); };
 
-        await ChatTests.SendAsync(chat, """
-            ```action
-            [{"type":"ffmpeg","args":"-ss 2 -t 3 -c copy","output":"part.mp4","description":"Cut 2-5 s"},
-             {"type":"vlc","action":"seek","position":"00:00:20"}]
-            ```
-            """);
+        await ChatTests.SendAsync(chat, block);
 
         var ffmpeg = sp.GetRequiredService<IFfmpegService>();
         Assert.InRange((await ffmpeg.ProbeMetadataAsync(Path.Combine(dir, "part.mp4"))).Duration.TotalSeconds, 2.5, 3.5);

@@ -4,7 +4,10 @@ using AiVideoCutty.Services.Ai;
 using AiVideoCutty.Services.Interfaces;
 using AiVideoCutty.Services.Security;
 using AiVideoCutty.ViewModels;
+using AiVideoCutty.Views;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Microsoft.Extensions.DependencyInjection;
 using static AiVideoCutty.Tests.TestSupport;
 
@@ -58,15 +61,20 @@ public class ChatTests
     }
 
     [AvaloniaFact]
-    public async Task Stop_during_the_reply_keeps_what_arrived()
+    public async Task Enter_during_the_reply_leaves_it_and_Stop_keeps_what_arrived()
     {
         await using var sp = await ChatContainerAsync(AiProviderType.OpenAi, chunkDelayMs: 40);
         var chat = sp.GetRequiredService<ChatViewModel>();
+        var view = new ChatView { DataContext = chat };
+        new Window { Content = view }.Show();
         var text = string.Concat(Enumerable.Repeat("a long reply ", 40));
         chat.InputText = text;
 
         var sending = chat.SendCommand.ExecuteAsync(null);
         Assert.True(await WaitForAsync(() => chat.Messages.Any(m => m.Role == "assistant" && m.Content.Length > 0)));
+        view.FindControl<TextBox>("InputBox")!.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        var streamed = chat.Messages.Last(m => m.Role == "assistant").Content.Length;
+        Assert.True(await WaitForAsync(() => chat.Messages.Last(m => m.Role == "assistant").Content.Length > streamed + 20), "Enter cut the reply");
         Assert.True(chat.IsBusy);
         chat.SendCancelCommand.Execute(null);
         await sending;

@@ -61,9 +61,10 @@ public sealed partial class CommandParser : ICommandParser
         {
             case "ffmpeg":
             {
-                var input = Str(item, "input") ?? currentFilePath;
+                // Without an input (no video open) the action is kept, so the chat can say so.
+                var input = Str(item, "input") ?? currentFilePath ?? string.Empty;
                 var output = Str(item, "output");
-                if (string.IsNullOrEmpty(input) || string.IsNullOrEmpty(output)) return null;
+                if (string.IsNullOrEmpty(output)) return null;
                 if (!Path.IsPathRooted(output))
                     output = Path.Combine(Path.GetDirectoryName(input) ?? string.Empty, output);
                 return new ExecutableAction

@@ -33,12 +33,17 @@ public sealed class FfmpegService : IFfmpegService
     {
         var (_, stdout, _) = await RunAsync(Require("ffmpeg"), ["-hide_banner", "-encoders"], null, ct);
         // Lines look like " V....D h264_nvenc           NVIDIA NVENC H.264 encoder".
-        return stdout.Split('\n')
+        var builtIn = stdout.Split('\n')
             .Select(l => l.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries))
             .Where(p => p.Length > 1 && p[0].Length == 6 && p[0][0] == 'V')
             .Select(p => p[1])
             .Where(n => HardwareMarkers.Any(m => n.Contains(m, StringComparison.Ordinal)))
             .ToList();
+        // Built in is not the same as usable: an encoder counts only when it encodes a test frame here.
+        var works = await Task.WhenAll(builtIn.Select(async n => (await RunAsync(Require("ffmpeg"),
+            ["-hide_banner", "-f", "lavfi", "-i", "color=s=256x256", "-frames:v", "1", "-c:v", n, "-f", "null", "-"],
+            null, ct)).ExitCode == 0));
+        return builtIn.Where((_, i) => works[i]).ToList();
     }
 
     public async Task ExecuteAsync(FfmpegCommand command, IProgress<double>? progress = null,
