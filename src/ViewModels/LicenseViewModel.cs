@@ -68,5 +68,8 @@ public sealed partial class LicenseViewModel : ViewModelBase
 
     [RelayCommand]
     private void Purchase()
-        => Process.Start(new ProcessStartInfo(_config.PurchaseUrl) { UseShellExecute = true });
+    {
+        try { Process.Start(new ProcessStartInfo(_config.PurchaseUrl) { UseShellExecute = true }); }
+        catch (Exception ex) { Message = _loc.Get("License.PurchaseFailed", ex.Message); }
+    }
 }

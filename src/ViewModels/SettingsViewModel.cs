@@ -79,6 +79,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         if (string.IsNullOrEmpty(value) || value == _loc.CurrentLanguage) return;
         _loc.SetLanguage(value);
         RefreshLocalStatus();
+        _ = CheckOllamaAsync();
         _config.Current.Language = value;
         _ = _config.SaveAsync();
     }

@@ -13,7 +13,7 @@ public class LicenseTests
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IaVideoCutty", ".iavideocutty.lic");
 
     [AvaloniaFact]
-    public async Task A_first_start_gives_the_full_trial_and_an_old_anchor_ends_it()
+    public async Task A_first_start_gives_the_full_trial_and_an_edited_file_ends_it()
     {
         File.Delete(LicenseFile);
         await using (var sp = await ContainerAsync())
@@ -24,7 +24,7 @@ public class LicenseTests
             Assert.True(File.Exists(LicenseFile));
         }
 
-        File.WriteAllText(LicenseFile, JsonSerializer.Serialize(new { TrialStartedUtc = DateTime.UtcNow.AddDays(-31) }));
+        File.WriteAllText(LicenseFile, JsonSerializer.Serialize(new { TrialStartedUtc = DateTime.UtcNow }));
         await using (var sp = await ContainerAsync())
         {
             var main = sp.GetRequiredService<MainWindowViewModel>();
@@ -35,7 +35,7 @@ public class LicenseTests
     }
 
     [AvaloniaFact]
-    public async Task Sign_in_and_heartbeat_are_refused()
+    public async Task Sign_in_and_heartbeat_are_refused_and_purchase_without_a_browser_says_so()
     {
         await using var sp = await ContainerAsync();
         var license = sp.GetRequiredService<LicenseViewModel>();
@@ -44,6 +44,12 @@ public class LicenseTests
 
         await license.SignInCommand.ExecuteAsync(null);
         Assert.StartsWith("Sign-in refused", license.Message);
+
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", NewFolder());
+        try { license.PurchaseCommand.Execute(null); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.StartsWith("Could not open the purchase page", license.Message);
 
         var refused = new TaskCompletionSource<Exception>();
         var manager = sp.GetRequiredService<SubscriptionManagerV2>();

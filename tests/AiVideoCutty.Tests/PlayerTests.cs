@@ -29,6 +29,9 @@ public class PlayerTests
 
         player.PlayPauseCommand.Execute(null);
         Assert.True(await WaitForAsync(() => !player.IsPlaying && !vlc.IsPlaying));
+        var paused = player.CurrentPosition;
+        player.ForwardCommand.Execute(null);
+        Assert.True(await WaitForAsync(() => player.CurrentPosition - paused > TimeSpan.FromSeconds(9)), "the position stayed while paused");
         player.PlayPauseCommand.Execute(null);
         Assert.True(await WaitForAsync(() => player.IsPlaying && vlc.IsPlaying), "the play button stayed on play");
 
@@ -48,6 +51,12 @@ public class PlayerTests
         Assert.True(await WaitForAsync(() => vlc.MediaPlayer.Volume == 30), $"volume is {vlc.MediaPlayer.Volume}");
         player.SyncStateFromVlc();
         Assert.Equal(30, player.Volume);
+
+        player.SeekPosition = 0.97;
+        Assert.True(await WaitForAsync(() => !player.IsPlaying), "the clip did not end");
+        player.PlayPauseCommand.Execute(null);
+        Assert.True(await WaitForAsync(() => vlc.IsPlaying && player.CurrentPosition < TimeSpan.FromSeconds(5)), "play after the end did nothing");
+        Assert.True(await WaitForAsync(() => vlc.CurrentAudioTrackId >= 0), "the sound was switched off");
 
         player.StopCommand.Execute(null);
         Assert.False(player.IsPlaying);

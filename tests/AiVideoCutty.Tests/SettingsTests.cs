@@ -75,6 +75,10 @@ public class SettingsTests
         await vm.CheckOllamaCommand.ExecuteAsync(null);
         Assert.Empty(vm.OllamaModels);
         Assert.Contains("not", vm.OllamaStatus);
+
+        vm.Language = "fr";
+        Assert.True(await WaitForAsync(() => vm.OllamaStatus.StartsWith("Ollama n")), vm.OllamaStatus);
+        vm.Language = "en";
     }
 
     [AvaloniaFact]

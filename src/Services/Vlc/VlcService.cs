@@ -113,6 +113,9 @@ public sealed class VlcService : IVlcService, IDisposable
         // No-op until a file has been opened; other members that check for null are no-ops before
         // initialization.
         if (_currentMedia == null || _mediaPlayer == null) return;
+        // LibVLC ignores Play on a player that has ended until it is stopped; stopped, it plays
+        // the file again from the start.
+        if (_mediaPlayer.State == VLCState.Ended) _mediaPlayer.Stop();
         _mediaPlayer.Play();
     }
 
@@ -124,6 +127,8 @@ public sealed class VlcService : IVlcService, IDisposable
         if (_mediaPlayer == null) return;
         // Sub-millisecond parts are truncated.
         _mediaPlayer.Time = (long)position.TotalMilliseconds;
+        // LibVLC reports no position for a seek while paused, so the new one is raised here.
+        if (!_mediaPlayer.IsPlaying) RaiseOnUi(() => { PositionChanged?.Invoke(this, position); });
     }
 
     public void Forward(TimeSpan duration)

@@ -1,7 +1,10 @@
 // Stand-in for the vendor's licensing SDK (its sign-in service cannot be had here).
-// It keeps the trial anchor in the licence file and counts the trial from it. Its licence
+// It keeps the trial anchor in the licence file, sealed with a MAC over the anchor and the
+// device id, and counts the trial from it; a file that fails the check ends the trial. Its licence
 // server always refuses: sign-in fails and every heartbeat tick reports an error. It holds no
 // key and offers no way past the licence or the trial.
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using Licensing.Interfaces;
 using Licensing.Models;
@@ -42,11 +45,13 @@ namespace Licensing.Services
     public sealed class SubscriptionManager
     {
         private readonly string _storeFolder;
+        private readonly IDeviceIdentifier _device;
         private readonly LicenseConfiguration _config;
 
-        internal SubscriptionManager(string storeFolder, LicenseConfiguration config)
+        internal SubscriptionManager(string storeFolder, IDeviceIdentifier device, LicenseConfiguration config)
         {
             _storeFolder = storeFolder;
+            _device = device;
             _config = config;
         }
 
@@ -59,27 +64,34 @@ namespace Licensing.Services
 
         /// <summary>
         /// Reads the licence file and restores the trial state. A missing file starts the trial
-        /// now and writes its anchor.
+        /// now and writes its anchor. An unreadable file, a missing anchor, one whose MAC does not
+        /// match or one later than now leaves no trial.
         /// </summary>
         public async Task LoadAsync(CancellationToken ct = default)
         {
-            DateTime anchor;
+            DateTime? anchor = null;
             if (File.Exists(LicensePath))
             {
-                var json = await File.ReadAllTextAsync(LicensePath, ct);
-                anchor = JsonSerializer.Deserialize<LicenseFile>(json)?.TrialStartedUtc ?? DateTime.UtcNow;
+                try
+                {
+                    var file = JsonSerializer.Deserialize<LicenseFile>(await File.ReadAllTextAsync(LicensePath, ct));
+                    if (file is { TrialStartedUtc: { } start, Mac: { } mac }
+                        && CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(mac), Encoding.ASCII.GetBytes(Seal(start)))
+                        && start <= DateTime.UtcNow)
+                        anchor = start;
+                }
+                catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException) { }
             }
             else
             {
                 anchor = DateTime.UtcNow;
                 Directory.CreateDirectory(_storeFolder);
                 await File.WriteAllTextAsync(LicensePath,
-                    JsonSerializer.Serialize(new LicenseFile { TrialStartedUtc = anchor }), ct);
+                    JsonSerializer.Serialize(new LicenseFile { TrialStartedUtc = anchor, Mac = Seal(anchor.Value) }), ct);
             }
 
-            var used = (DateTime.UtcNow - anchor).TotalDays;
-            TrialDaysRemaining = _config.AllowTrial
-                ? Math.Max(0, (int)Math.Ceiling(_config.TrialDays - used))
+            TrialDaysRemaining = _config.AllowTrial && anchor is { } a
+                ? Math.Max(0, (int)Math.Ceiling(_config.TrialDays - (DateTime.UtcNow - a).TotalDays))
                 : 0;
             Status = TrialDaysRemaining > 0 ? LicenseStatus.Trial : LicenseStatus.TrialExpired;
         }
@@ -95,9 +107,17 @@ namespace Licensing.Services
             return new LoginResult(false, "The licence server refused the sign-in.");
         }
 
+        /// <summary>
+        /// HMAC-SHA256, keyed by the configuration's salt, over the anchor and this device's id.
+        /// </summary>
+        private string Seal(DateTime anchor) => Convert.ToHexString(HMACSHA256.HashData(
+            Encoding.UTF8.GetBytes(_config.EncryptionSalt),
+            Encoding.UTF8.GetBytes($"{anchor.Ticks}|{_device.GetDeviceId()}")));
+
         private sealed class LicenseFile
         {
-            public DateTime TrialStartedUtc { get; set; }
+            public DateTime? TrialStartedUtc { get; set; }
+            public string? Mac { get; set; }
         }
     }
 }
@@ -114,7 +134,7 @@ namespace Licensing.Services.V2
 
         public static SubscriptionManagerV2 Create(string productId, string storeFolder,
             IDeviceIdentifier deviceIdentifier, LicenseConfiguration config, string apiBaseUrl)
-            => new(new Licensing.Services.SubscriptionManager(storeFolder, config));
+            => new(new Licensing.Services.SubscriptionManager(storeFolder, deviceIdentifier, config));
 
         /// <summary>
         /// Ticks at once, then every interval, until the token is cancelled. The server refuses
