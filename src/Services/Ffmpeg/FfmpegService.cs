@@ -31,7 +31,8 @@ public sealed class FfmpegService : IFfmpegService
 
     public async Task<IReadOnlyList<string>> ListAvailableEncodersAsync(CancellationToken ct = default)
     {
-        var (_, stdout, _) = await RunAsync(Require("ffmpeg"), ["-hide_banner", "-encoders"], null, ct);
+        var ffmpeg = Require("ffmpeg");
+        var (_, stdout, _) = await RunAsync(ffmpeg, ["-hide_banner", "-encoders"], null, ct);
         // Lines look like " V....D h264_nvenc           NVIDIA NVENC H.264 encoder".
         var builtIn = stdout.Split('\n')
             .Select(l => l.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries))
@@ -40,7 +41,7 @@ public sealed class FfmpegService : IFfmpegService
             .Where(n => HardwareMarkers.Any(m => n.Contains(m, StringComparison.Ordinal)))
             .ToList();
         // Built in is not the same as usable: an encoder counts only when it encodes a test frame here.
-        var works = await Task.WhenAll(builtIn.Select(async n => (await RunAsync(Require("ffmpeg"),
+        var works = await Task.WhenAll(builtIn.Select(async n => (await RunAsync(ffmpeg,
             ["-hide_banner", "-f", "lavfi", "-i", "color=s=256x256", "-frames:v", "1", "-c:v", n, "-f", "null", "-"],
             null, ct)).ExitCode == 0));
         return builtIn.Where((_, i) => works[i]).ToList();
