@@ -31,7 +31,7 @@ public sealed class FileSystemService : IFileSystemService
     {
         // Video
         ".mp4", ".mkv", ".avi", ".mov", ".wmv", ".flv", ".webm", ".m4v", ".ts", ".m2ts", ".mts",
-        ".mpg", ".mpeg", ".vob", ".ogv", ".3gp", ".3g2", ".f4v", ".divx", ".rm", ".rmvb", ".asf", ".mxf", ".nutria", ".dv",
+        ".mpg", ".mpeg", ".vob", ".ogv", ".3gp", ".3g2", ".f4v", ".divx", ".rm", ".rmvb", ".asf", ".mxf", ".nut", ".dv",
         // Audio
         ".mp3", ".aac", ".ac3", ".dts", ".flac", ".wav", ".ogg", ".oga", ".m4a", ".wma", ".opus",
         ".mka", ".aiff", ".aif", ".amr", ".ape", ".au", ".caf", ".eac3", ".mp2", ".mpc", ".ra", ".spx", ".tta", ".wv",
@@ -207,11 +207,11 @@ public sealed class FileSystemService : IFileSystemService
                 }
                 else if (Directory.Exists(src))
                 {
-                    string fullSrc = Path.GetFullPath(src);
+                    string fullSrc = Path.TrimEndingDirectorySeparator(Path.GetFullPath(src));
                     string fullDst = Path.GetFullPath(dst);
                     // Refuses a destination inside the source folder, which would otherwise keep
-                    // copying into its own subtree. Appending the separator stops "C:\Clips2" from
-                    // matching "C:\Clips".
+                    // copying into its own subtree. The source's own trailing separator is trimmed
+                    // first; appending one stops "C:\Clips2" from matching "C:\Clips".
                     if (fullDst.StartsWith(fullSrc + Path.DirectorySeparatorChar, PathComparison) ||
                         string.Equals(fullSrc, fullDst, PathComparison))
                     {
@@ -251,7 +251,7 @@ public sealed class FileSystemService : IFileSystemService
                 }
                 else if (Directory.Exists(src))
                 {
-                    string fullSrc = Path.GetFullPath(src);
+                    string fullSrc = Path.TrimEndingDirectorySeparator(Path.GetFullPath(src));
                     string fullDst = Path.GetFullPath(dst);
                     if (fullDst.StartsWith(fullSrc + Path.DirectorySeparatorChar, PathComparison) ||
                         string.Equals(fullSrc, fullDst, PathComparison))

@@ -89,5 +89,12 @@ public class FileBrowserTests
         Assert.Contains(notifications.Items, n => n.Message.Contains("into itself"));
         Assert.Contains(log.Messages, m => m.Role == "error" && m.Content.Contains("into itself"));
         Assert.Empty(Directory.GetDirectories(Path.Combine(dir, "sub")));
+
+        var subWithSeparator = Path.Combine(dir, "sub") + Path.DirectorySeparatorChar;
+        await vm.PasteAsync([subWithSeparator]);
+        vm.MarkCut([subWithSeparator]);
+        await vm.PasteAsync([subWithSeparator]);
+        Assert.Empty(Directory.GetDirectories(Path.Combine(dir, "sub")));
+        Assert.Equal(3, log.Messages.Count(m => m.Role == "error" && m.Content.Contains("into itself")));
     }
 }

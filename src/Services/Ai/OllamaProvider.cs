@@ -22,7 +22,7 @@ public sealed class OllamaProvider : IAiProvider
         IReadOnlyList<AiMessage> history, string systemPrompt, string model,
         [EnumeratorCancellation] CancellationToken ct)
     {
-        var client = new OllamaApiClient(new Uri(_config.Current.OllamaBaseUrl), model);
+        using var client = new OllamaApiClient(new Uri(_config.Current.OllamaBaseUrl), model);
         var messages = new List<Message> { new(ChatRole.System, systemPrompt) };
         foreach (var m in history)
         {

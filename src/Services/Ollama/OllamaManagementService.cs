@@ -24,7 +24,7 @@ public sealed class OllamaManagementService : IOllamaManagementService
         {
             // Any failure, including a malformed base URL rejected by the Uri constructor, is
             // reported as "not running". The model listing only serves as a reachability probe.
-            var client = new OllamaApiClient(new Uri(_config.Current.OllamaBaseUrl), string.Empty);
+            using var client = new OllamaApiClient(new Uri(_config.Current.OllamaBaseUrl), string.Empty);
             await client.ListLocalModelsAsync(ct);
             return true;
         }
@@ -37,7 +37,7 @@ public sealed class OllamaManagementService : IOllamaManagementService
     public async Task<IReadOnlyList<string>> ListLocalModelsAsync(CancellationToken ct = default)
     {
         // Unlike IsRunningAsync, connection and URL errors propagate to the caller here.
-        var client = new OllamaApiClient(new Uri(_config.Current.OllamaBaseUrl), string.Empty);
+        using var client = new OllamaApiClient(new Uri(_config.Current.OllamaBaseUrl), string.Empty);
         var models = await client.ListLocalModelsAsync(ct);
         return models.Select(m => m.Name).ToList();
     }
@@ -46,7 +46,7 @@ public sealed class OllamaManagementService : IOllamaManagementService
         string modelName,
         [EnumeratorCancellation] CancellationToken ct = default)
     {
-        var client = new OllamaApiClient(new Uri(_config.Current.OllamaBaseUrl), string.Empty);
+        using var client = new OllamaApiClient(new Uri(_config.Current.OllamaBaseUrl), string.Empty);
 
         await foreach (var response in client.PullModelAsync(modelName, cancellationToken: ct))
         {

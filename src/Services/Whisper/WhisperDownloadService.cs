@@ -72,6 +72,8 @@ public sealed class WhisperDownloadService : IWhisperDownloadService
         }
 
         await fileStream.FlushAsync(ct);
+        // The temp file is closed before the move; Windows cannot move a file that is still open.
+        await fileStream.DisposeAsync();
 
         File.Move(tempPath, outputPath, overwrite: true);
 
