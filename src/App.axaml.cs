@@ -28,7 +28,7 @@ namespace AiVideoCutty;
 
 public class App : Application
 {
-    public static IServiceProvider? Services { get; private set; } = null!;
+    public static IServiceProvider? Services { get; private set; }
 
     private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
 

@@ -110,7 +110,7 @@ public static class ServiceCollectionExtensions
         // Drops any "+suffix" from the informational version, so "1.4.0+9f3c2" becomes "1.4.0".
         // Without that attribute it uses the first three assembly version fields, then "1.0.0".
         var productVersion = typeof(ServiceCollectionExtensions).Assembly
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion?.Split('+')[0]
             ?? typeof(ServiceCollectionExtensions).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
 

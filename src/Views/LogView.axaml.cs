@@ -21,7 +21,7 @@ public partial class LogView : UserControl
 
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
-        // Wechsel-Cleanup
+        // Cleanup on a switch
         if (_currentVm != null)
         {
             // Detach from the previous view model and its messages so they no longer trigger
@@ -31,7 +31,7 @@ public partial class LogView : UserControl
                 m.PropertyChanged -= OnMessageContentChanged;
         }
 
-        // Neu registrieren falls ChatViewModel
+        // Register again if it is a ChatViewModel
         if (DataContext is ChatViewModel vm)
         {
             _currentVm = vm;
@@ -65,7 +65,7 @@ public partial class LogView : UserControl
     /// </summary>
     private void ScheduleScrollToEnd()
     {
-        // Background-Priority: nach Layout-Pass
+        // Background priority: after the layout pass
         Dispatcher.UIThread.Post(() =>
         {
             var sv = this.FindControl<ScrollViewer>("LogScroller");

@@ -5,7 +5,7 @@ using NLog;
 namespace AiVideoCutty.Services.Hardware;
 
 /// <summary>
-/// Linux GPU probe. Tries nvidia-smi first (NVIDIA callers), falls back to
+/// Linux GPU probe. Tries nvidia-smi first (NVIDIA cards), falls back to
 /// lspci parsing for AMD / Intel iGPU / Intel Arc. No app-level timeout
 /// — caller controls cancellation via the supplied CancellationToken.
 /// </summary>
