@@ -31,13 +31,7 @@ public static class StubServerApp
                 return;
             }
             var body = await ReadJson(ctx);
-            var last = LastUser(body["messages"], "user");
-            var (text, images) = last?["content"] switch
-            {
-                JsonArray parts => (Texts(parts, "text"), parts.Count(p => p?["type"]?.GetValue<string>() == "image_url")),
-                JsonNode n => (n.GetValue<string>(), 0),
-                _ => ("", 0)
-            };
+            var (text, images) = Content(LastUser(body["messages"], "user"), "image_url");
             await StreamSse(ctx, Reply(text, images), delay,
                 chunk => new JsonObject { ["choices"] = new JsonArray { new JsonObject { ["index"] = 0, ["delta"] = new JsonObject { ["content"] = chunk } } } },
                 end: "[DONE]");
@@ -51,13 +45,7 @@ public static class StubServerApp
                 return;
             }
             var body = await ReadJson(ctx);
-            var last = LastUser(body["messages"], "user");
-            var (text, images) = last?["content"] switch
-            {
-                JsonArray parts => (Texts(parts, "text"), parts.Count(p => p?["type"]?.GetValue<string>() == "image")),
-                JsonNode n => (n.GetValue<string>(), 0),
-                _ => ("", 0)
-            };
+            var (text, images) = Content(LastUser(body["messages"], "user"), "image");
             await StreamSse(ctx, Reply(text, images), delay,
                 chunk => new JsonObject { ["type"] = "content_block_delta", ["index"] = 0, ["delta"] = new JsonObject { ["type"] = "text_delta", ["text"] = chunk } },
                 end: "{\"type\":\"message_stop\"}");
@@ -215,6 +203,17 @@ public static class StubServerApp
 
     private static JsonNode? LastUser(JsonNode? messages, string role)
         => (messages as JsonArray)?.LastOrDefault(m => m?["role"]?.GetValue<string>() == role);
+
+    /// <summary>
+    /// The text of a message whose content is a string or a list of parts, and how many of its
+    /// parts are of the given image type.
+    /// </summary>
+    private static (string Text, int Images) Content(JsonNode? message, string imageType) => message?["content"] switch
+    {
+        JsonArray parts => (Texts(parts, "text"), parts.Count(p => p?["type"]?.GetValue<string>() == imageType)),
+        JsonNode n => (n.GetValue<string>(), 0),
+        _ => ("", 0)
+    };
 
     private static string Texts(JsonArray parts, string field)
         => string.Concat(parts.Select(p => p?[field] is JsonValue v && v.TryGetValue<string>(out var s) ? s : ""));
